@@ -7,13 +7,15 @@ class Program
     static async Task Main(string[] args)
     {
         // Use Environment variables or replace with your actual credentials
-        var account = "<account-identifier>";
-        var user = "DEMO_USER";
-        var password = "<password>";
+        var account = Environment.GetEnvironmentVariable("SNOWFLAKE_ACCOUNT") ?? "<account-identifier>";
+        var user = Environment.GetEnvironmentVariable("SNOWFLAKE_USER") ?? "DEMO_USER";
+        var password = Environment.GetEnvironmentVariable("SNOWFLAKE_PASSWORD") ?? "<password>";
         var role = "ACCOUNTADMIN";
         var warehouse = "COMPUTE_WH";
         var database = "SNOWFLAKE_SAMPLE_DATA";
         var schema = "TPCH_SF100";
+        // SNOWFLAKE_URL, e.g. http://127.0.0.1:5000, points the client at another server.
+        var url = Environment.GetEnvironmentVariable("SNOWFLAKE_URL") is string server ? new Uri(server) : null;
 
         // The db and schema settings make the unqualified CUSTOMER name in the query resolve to
         // SNOWFLAKE_SAMPLE_DATA.TPCH_SF100.
@@ -23,7 +25,8 @@ class Program
                                $"role={role};" +
                                $"warehouse={warehouse};" +
                                $"db={database};" +
-                               $"schema={schema}";
+                               $"schema={schema}" +
+                               (url == null ? "" : $";host={url.Host};port={url.Port};scheme={url.Scheme}");
 
         try
         {
