@@ -38,6 +38,9 @@ class Program
 
             Console.WriteLine("✅ Connected to Snowflake!");
 
+            if (await TryCreateTable(conn))
+                await TryInsertData(conn);
+
            await QueryDataAsync(conn, "SELECT * FROM CUSTOMER LIMIT 100;" );
         }
         catch (Exception ex)

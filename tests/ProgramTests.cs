@@ -40,11 +40,13 @@ public class StandIn : IDisposable
 public class ProgramTests(StandIn standIn) : IClassFixture<StandIn>
 {
     [Fact]
-    public void ConnectsAndListsCustomers()
+    public void ConnectsFillsEmployeesAndListsCustomers()
     {
         var output = standIn.RunProgram("secret");
 
         Assert.Contains("✅ Connected to Snowflake!", output);
+        Assert.Contains("✅ Table EMPLOYEES created.", output);
+        Assert.Contains("✅ Data inserted into EMPLOYEES table.", output);
         Assert.Contains("reader: 1 | reader: Customer#000000001 | reader: 1 Elm St | reader: 15 | reader: 10-100-100-1000 | " +
             "reader: 711.56 | reader: BUILDING | reader: made up | ", output);
         Assert.Contains("Press any key to exit...", output);
