@@ -122,7 +122,7 @@ class Program
                 {
                     str+=$"reader: {reader[i]} | ";
                 }
-            Console.WriteLine($"{str}");
+            Console.WriteLine(str);
         }
     }
 
